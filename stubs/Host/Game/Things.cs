@@ -1,0 +1,95 @@
+/*
+ * Stand-in for the game's smaller parts: TreeLog, Vagon (cart), Ship, Sadle, ImpactEffect,
+ * WearNTear, Switch, ZSFX, Game (makes the routed RPCs on Start), Version and Utils.
+ */
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class TreeLog : MonoBehaviour
+{
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+}
+
+public class Vagon : MonoBehaviour
+{
+    private ZNetView m_nview;
+    private Rigidbody m_body;
+    // The character pulling the cart; nothing in the stand-in hitches one.
+    private Character m_attachedTo;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+    }
+
+    private bool IsAttached(Character character) => character != null && m_attachedTo == character;
+}
+
+public class Ship : MonoBehaviour
+{
+    private ZNetView m_nview;
+    private Rigidbody m_body;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+    }
+}
+
+public class Sadle : MonoBehaviour
+{
+    // The rider's player id; nothing in the stand-in rides.
+    private long m_user;
+
+    private long GetUser() => m_user;
+}
+
+public class ImpactEffect : MonoBehaviour
+{
+    public HitData.DamageTypes m_damages;
+    public float m_minVelocity;
+    public float m_maxVelocity;
+}
+
+public class WearNTear : MonoBehaviour
+{
+}
+
+public class Switch : MonoBehaviour
+{
+}
+
+public class ZSFX : MonoBehaviour
+{
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+
+    private void Awake() => instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start()
+    {
+        if (ZRoutedRpc.instance == null) new ZRoutedRpc();
+    }
+}
+
+public static class Version
+{
+    public static readonly string CurrentVersion = "1.0.0";
+    public static readonly uint m_networkVersion = 1;
+}
+
+public static class Utils
+{
+    public static Camera GetMainCamera() => Camera.main;
+}
