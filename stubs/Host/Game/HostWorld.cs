@@ -273,8 +273,14 @@ public static class HostWorld
         foreach (var r in recipe.m_resources)
             sb.Append(", ").Append(r.m_resItem != null ? r.m_resItem.name : "?").Append(' ').Append(r.m_amount)
               .Append(" (+").Append(r.m_amountPerLevel).Append(" a level)");
+        var shared = drop.m_itemData.m_shared;
+        sb.Append('\n').Append("item ").Append(item).Append(": ").Append(shared.m_maxQuality).Append(" levels, attack fires ")
+          .Append(Fires(shared.m_attack)).Append(", secondary attack fires ").Append(Fires(shared.m_secondaryAttack));
         return sb.Append('\n').ToString();
     }
+
+    private static string Fires(Attack attack) =>
+        attack != null && attack.m_attackProjectile != null ? attack.m_attackProjectile.name : "nothing";
 
     private static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
@@ -349,6 +355,8 @@ public static class HostWorld
             var gen = view.GetComponent<ShieldGenerator>();
             if (gen != null && gen.m_shieldDome != null)
                 sb.Append(", radius ").Append(F(gen.m_shieldDome.transform.localScale.x * 0.5f)).Append(", fuel ").Append(F(gen.GetFuel()));
+            var mesh = gen == null ? view.GetComponentInChildren<MeshRenderer>() : null;
+            if (mesh != null) sb.Append(", size ").Append(F(Mathf.Max(mesh.bounds.size.x, Mathf.Max(mesh.bounds.size.y, mesh.bounds.size.z))));
             var c = view.GetComponent<Character>();
             if (c != null) sb.Append(", health ").Append(F(c.GetHealth()));
             if (view.transform.localScale != Vector3.one) sb.Append(", scale ").Append(P(view.transform.localScale));
