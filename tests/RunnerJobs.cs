@@ -175,9 +175,12 @@ namespace ManaShield.Tests
             Assert.True(Number(look, @"Boat\(Clone\) at \(0, 0, ([\d.]+)\)") >= 2.5f);
             Assert.True(Number(look, @"fuel ([\d.]+)") < 10f, "the log's impact costs mana");
 
-            output = Run(Staff + ";press Attack;wait 2;spawn Creature 0 0 25 0 0 -3;spawn Creature 0 0 14 0 0 3;wait 4;look");
-            Assert.True(Number(output, "look", @"Creature\(Clone\) at \(0, 0, ([\d.]+)\), facing \(0, 0, -1\)") > 15.9f);
+            output = Run(Staff + ";press Attack;wait 2;spawn Creature 0 0 25 0 0 -3;spawn Creature 0 0 14 0 0 3;" +
+                "spawn TreeLog 0 0.5 22 0 0 -6;spawn Cart 0 0 24 0 0 -4;spawn Boat 0 0 26 0 0 -4;wait 4;look;screen");
+            foreach (string body in new[] { @"Creature\(Clone\)", "TreeLog", "Cart", "Boat" })
+                Assert.True(Number(output, "look", body + @".* at \(0, 0, ([\d.]+)\), facing \(0, 0, -1\)") > 15.9f, body + " crossed the disk");
             Assert.True(Number(output, "look", @"Creature\(Clone\) at \(0, 0, ([\d.]+)\), facing \(0, 0, 1\)") > 20f);
+            Assert.Equal("9", After(output, "screen", @"mana bar: (\d+)"));
 
             output = Run("set BlockBodies=false;" + Staff + ";press SecondaryAttack;wait 1;spawn Creature 0 0 -6 0 0 2;wait 3;look");
             Assert.True(Number(output, "look", @"Creature\(Clone\) at \(0, 0, (-?[\d.]+)\)") > -2f);

@@ -24,7 +24,6 @@ namespace BepInEx.Bootstrap
         /// <summary>Host entry: loads and starts every plug-in in pluginsDir; configs go to configDir.</summary>
         public static void LoadPlugins(string pluginsDir, string configDir)
         {
-            Paths.PluginPath = pluginsDir;
             Paths.ConfigPath = configDir;
             Directory.CreateDirectory(configDir);
             if (!_resolving)

@@ -34,7 +34,6 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -55,16 +54,10 @@ namespace BepInEx.Configuration
             return MinValue.CompareTo(v) > 0 ? MinValue : MaxValue.CompareTo(v) < 0 ? MaxValue : v;
         }
 
-        public override bool IsValid(object value) => value is T v && MinValue.CompareTo(v) <= 0 && MaxValue.CompareTo(v) >= 0;
-
         public override string ToDescriptionString() => $"# Acceptable value range: From {ConfigEntryBase.ToText(MinValue)} to {ConfigEntryBase.ToText(MaxValue)}";
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     public abstract class ConfigEntryBase
     {
@@ -180,24 +173,9 @@ namespace BepInEx.Configuration
 
         public ICollection<ConfigDefinition> Keys => _entries.Keys;
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue(key, out ConfigEntryBase e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
 
         /// <summary>Host helper: the first bound entry with this key in any section (case ignored), or null.</summary>
         public ConfigEntryBase Find(string key) => _entries.Values.FirstOrDefault(e => string.Equals(e.Definition.Key, key, StringComparison.OrdinalIgnoreCase));
-
-        /// <summary>Host helper for a local change: sets the entry with this key from text (converted and clamped).</summary>
-        public bool SetByKey(string key, string text)
-        {
-            ConfigEntryBase entry = Find(key);
-            entry?.SetSerializedValue(text);
-            return entry != null;
-        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -256,7 +234,7 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             if (SaveOnConfigSet) Save();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
         }
     }
 }

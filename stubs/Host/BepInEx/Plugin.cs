@@ -49,13 +49,11 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
     {
         public static string ConfigPath { get; set; } = "";
-        public static string PluginPath { get; set; } = "";
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -68,8 +66,7 @@ namespace BepInEx
         public PluginInfo Info => _info ??= new PluginInfo
         {
             Metadata = GetType().GetCustomAttribute<BepInPlugin>(),
-            Instance = this,
-            Location = GetType().Assembly.Location
+            Instance = this
         };
 
         protected ManualLogSource Logger => _logger ??= new ManualLogSource(Info.Metadata.Name);

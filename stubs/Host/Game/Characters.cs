@@ -79,12 +79,7 @@ public class Character : MonoBehaviour
     /// <summary>Host: a melee hit of this character on the target, as a landed weapon swing gives it.</summary>
     public void Melee(Character target, float damage)
     {
-        var hit = new HitData
-        {
-            m_hitType = this is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
-            m_point = target.GetCenterPoint(),
-            m_dir = (target.GetCenterPoint() - GetCenterPoint()).normalized
-        };
+        var hit = new HitData { m_hitType = this is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
         hit.m_damage.m_slash = damage;
         hit.SetAttacker(this);
         target.Damage(hit);
@@ -130,14 +125,12 @@ public class Humanoid : Character
         if (item == null || !m_inventory.ContainsItem(item)) return false;
         if (m_rightItem != null) UnequipItem(m_rightItem, triggerEquipEffects);
         m_rightItem = item;
-        item.m_equipped = true;
         return true;
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || item != m_rightItem) return;
-        item.m_equipped = false;
         m_rightItem = null;
     }
 
@@ -222,7 +215,7 @@ public class Player : Humanoid
 [System.Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None }
+    public enum AttackType { Projectile = 2, None }
 
     public string m_attackAnimation = "";
     public AttackType m_attackType;

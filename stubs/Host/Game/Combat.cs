@@ -128,7 +128,7 @@ public class Projectile : MonoBehaviour
         {
             var hit = new HitData
             {
-                m_damage = m_damage, m_point = hitPoint, m_dir = m_vel.normalized, m_ranged = true,
+                m_damage = m_damage, m_ranged = true,
                 m_hitType = m_owner is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit
             };
             hit.SetAttacker(m_owner);
@@ -147,22 +147,20 @@ public class Projectile : MonoBehaviour
 
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Impact }
+    public enum HitType { EnemyHit = 1, PlayerHit }
 
     [System.Serializable]
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
-        /// <summary>Everything a character takes; chop and pickaxe only hurt trees and rock.</summary>
+        /// <summary>Everything a character takes.</summary>
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
     }
 
     public DamageTypes m_damage;
     public bool m_ranged;
     public HitType m_hitType;
-    public Vector3 m_point;
-    public Vector3 m_dir;
     private ZDOID m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
@@ -281,7 +279,6 @@ public class ShieldGenerator : MonoBehaviour
         m_radius = Mathf.MoveTowards(m_radius, on ? m_maxShieldRadius : 0f, m_startStopSpeed * Time.deltaTime);
         m_lastFuel = m_maxFuel > 0 ? Mathf.Clamp01(fuel / m_maxFuel) : 0f;
         ScaleDome();
-        if (m_shieldDomeEffect != null) m_shieldDomeEffect.SetShieldData(this, DomeCenter, m_radius, m_lastFuel, m_lastHitTime);
     }
 
     public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) : 0f;
@@ -330,12 +327,10 @@ public class ShieldGenerator : MonoBehaviour
     }
 }
 
-/// <summary>The camera's shield look: a fuel colour gradient and noise textures; each generator
-/// reports its dome (centre, radius, fuel, last hit) here every frame.</summary>
+/// <summary>The camera's shield look: a fuel colour gradient and noise textures; the domes
+/// reported to it are not drawn here.</summary>
 public class ShieldDomeImageEffect : MonoBehaviour
 {
-    public struct Dome { public Vector3 Center; public float Radius, Fuel, LastHitTime; }
-
     public Gradient m_shieldColorGradient;
     public Texture2D m_noiseTexture;
     public Texture2D m_curlNoiseTexture;
@@ -345,7 +340,6 @@ public class ShieldDomeImageEffect : MonoBehaviour
     public float m_edgeGlowDistance = 0.5f;
     public float m_refractStrength = 0.1f;
     private static Gradient s_staticGradient;
-    private readonly Dictionary<ShieldGenerator, Dome> m_domes = new Dictionary<ShieldGenerator, Dome>();
 
     private void Awake()
     {
@@ -362,10 +356,7 @@ public class ShieldDomeImageEffect : MonoBehaviour
         s_staticGradient = m_shieldColorGradient;
     }
 
-    public void SetShieldData(ShieldGenerator shield, Vector3 position, float radius, float fuelFactor, float lastHitTime)
-    {
-        m_domes[shield] = new Dome { Center = position, Radius = radius, Fuel = fuelFactor, LastHitTime = lastHitTime };
-    }
+    public void SetShieldData(ShieldGenerator shield, Vector3 position, float radius, float fuelFactor, float lastHitTime) { }
 }
 
 /// <summary>Tints an effect's particles with the shield colour (effects carry it; nothing reads it here).</summary>

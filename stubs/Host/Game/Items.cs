@@ -13,12 +13,10 @@ public class ItemDrop : MonoBehaviour
     [System.Serializable]
     public class ItemData
     {
-        public enum AnimationState { Unarmed, OneHanded, TwoHanded, Bow, Staves, MagicItem }
+        public enum AnimationState { Staves = 4 }
 
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
         public int m_quality = 1;
-        public bool m_equipped;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         [System.NonSerialized] public GameObject m_dropPrefab;
 
@@ -62,7 +60,6 @@ public class Inventory
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 
     /// <summary>Adds one of the prefab's item at the given quality (clamped to 1..max quality); its
     /// m_shared is the prefab's shared data.</summary>
@@ -71,9 +68,7 @@ public class Inventory
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
         if (drop == null) return null;
         ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_stack = 1;
         item.m_quality = Mathf.Clamp(quality, 1, Mathf.Max(1, item.m_shared.m_maxQuality));
-        item.m_equipped = false;
         item.m_dropPrefab = prefab;
         m_inventory.Add(item);
         return item;
@@ -107,8 +102,6 @@ public class ObjectDB : MonoBehaviour
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
@@ -128,7 +121,6 @@ public class Piece : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }
 
 public class StatusEffect : ScriptableObject

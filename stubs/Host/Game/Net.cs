@@ -33,7 +33,6 @@ public static class ZDOVars
 public class ZDO
 {
     public ZDOID m_uid;
-    private Vector3 m_position;
     internal bool m_destroyed;
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
@@ -41,7 +40,7 @@ public class ZDO
     private readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>();
     private readonly Dictionary<int, ZDOID> m_ids = new Dictionary<int, ZDOID>();
 
-    public ZDO(ZDOID uid, Vector3 position) { m_uid = uid; m_position = position; }
+    public ZDO(ZDOID uid) { m_uid = uid; }
 
     /// <summary>Stable 32-bit FNV-1a hash of a key name (the same in every run).</summary>
     public static int Hash(string name)
@@ -57,8 +56,8 @@ public class ZDO
     private static T Get<T>(Dictionary<int, T> d, int key, T def) => d.TryGetValue(key, out T v) ? v : def;
 
     public bool IsOwner() => !m_destroyed;
-    public void SetPosition(Vector3 pos) => m_position = pos;
-    public Vector3 GetPosition() => m_position;
+    // Nothing reads a ZDO's position here.
+    public void SetPosition(Vector3 pos) { }
 
     public void Set(int key, float value) => m_floats[key] = value;
     public void Set(int key, int value) => m_ints[key] = value;
@@ -99,9 +98,9 @@ public class ZDOMan
 
     public static long GetSessionID() => s_sessionID;
 
-    public ZDO CreateNewZDO(Vector3 position)
+    public ZDO CreateNewZDO()
     {
-        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextID++), position);
+        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextID++));
         m_objects[zdo.m_uid] = zdo;
         return zdo;
     }
@@ -140,7 +139,7 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         if (ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
+        m_zdo = ZDOMan.instance.CreateNewZDO();
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 
@@ -158,22 +157,15 @@ public class ZNetView : MonoBehaviour
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
-    public List<GameObject> m_prefabs = new List<GameObject>();
     public Dictionary<string, GameObject> m_namedPrefabs = new Dictionary<string, GameObject>();
     private readonly Dictionary<ZDOID, ZNetView> m_instances = new Dictionary<ZDOID, ZNetView>();
 
-    private void Awake()
-    {
-        instance = this;
-        foreach (var p in m_prefabs) if (p != null) m_namedPrefabs[p.name] = p;
-    }
+    private void Awake() => instance = this;
 
     /// <summary>Registers a prefab (the vanilla ones and Jotunn's PrefabManager.AddPrefab).</summary>
     public void AddPrefab(GameObject prefab)
     {
-        if (prefab == null) return;
-        if (!m_prefabs.Contains(prefab)) m_prefabs.Add(prefab);
-        m_namedPrefabs[prefab.name] = prefab;
+        if (prefab != null) m_namedPrefabs[prefab.name] = prefab;
     }
 
     public GameObject GetPrefab(string name) => name != null && m_namedPrefabs.TryGetValue(name, out GameObject p) ? p : null;
@@ -220,9 +212,6 @@ public class ZRoutedRpc
         => m_functions[name] = (s, a) => f(s, (T1)a[0], (T2)a[1]);
     public void Register<T1, T2, T3>(string name, System.Action<long, T1, T2, T3> f)
         => m_functions[name] = (s, a) => f(s, (T1)a[0], (T2)a[1], (T3)a[2]);
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-        => InvokeRoutedRPC(Everybody, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {

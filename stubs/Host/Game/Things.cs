@@ -7,40 +7,25 @@ using UnityEngine;
 
 public class TreeLog : MonoBehaviour
 {
-    private ZNetView m_nview;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() => m_nview = GetComponent<ZNetView>();
+    private void Awake() { }
 }
 
 public class Vagon : MonoBehaviour
 {
-    private ZNetView m_nview;
-    private Rigidbody m_body;
     // The character pulling the cart; nothing in the stand-in hitches one.
     private Character m_attachedTo;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
-    }
+    private void Awake() { }
 
     private bool IsAttached(Character character) => character != null && m_attachedTo == character;
 }
 
 public class Ship : MonoBehaviour
 {
-    private ZNetView m_nview;
-    private Rigidbody m_body;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
-    }
+    private void Awake() { }
 }
 
 public class Sadle : MonoBehaviour
@@ -72,10 +57,6 @@ public class ZSFX : MonoBehaviour
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
-    private void Awake() => instance = this;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {

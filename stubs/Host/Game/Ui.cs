@@ -161,7 +161,7 @@ public static class StoreGui
 
 public class Chat : MonoBehaviour
 {
-    public static Chat instance { get; private set; }
+    public static Chat instance { get; }
 
     public bool HasFocus() => false;
 }

@@ -61,7 +61,7 @@ public static class VanillaPrefabs
             GameObject go = Prefab(station);
             go.AddComponent<ZNetView>();
             go.AddComponent<Piece>();
-            go.AddComponent<CraftingStation>().m_name = "$" + station.ToLowerInvariant();
+            go.AddComponent<CraftingStation>();
         }
 
         Body("Player", true, new Vector3(0.5f, 1.8f, 0f)).AddComponent<Player>().m_health = 1000f;

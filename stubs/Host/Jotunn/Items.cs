@@ -65,8 +65,6 @@ namespace Jotunn.Entities
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = "Recipe_" + name;
             recipe.m_item = ItemDrop;
-            recipe.m_amount = 1;
-            recipe.m_enabled = true;
             recipe.m_minStationLevel = config.MinStationLevel;
             GameObject station = string.IsNullOrEmpty(config.CraftingStation) ? null : ZNetScene.instance.GetPrefab(config.CraftingStation);
             recipe.m_craftingStation = station != null ? station.GetComponent<CraftingStation>() : null;

@@ -15,16 +15,11 @@ namespace Jotunn.Entities
 {
     public class CustomLocalization
     {
-        private readonly Dictionary<string, Dictionary<string, string>> _languages = new Dictionary<string, Dictionary<string, string>>();
-
+        // Only English is shown here: it goes into the game's Localization.
         public void AddTranslation(ref string language, Dictionary<string, string> translations)
         {
-            if (!_languages.TryGetValue(language, out Dictionary<string, string> words)) _languages[language] = words = new Dictionary<string, string>();
-            foreach (var pair in translations)
-            {
-                words[pair.Key] = pair.Value;
-                if (language == "English") Localization.instance.AddWord(pair.Key, pair.Value);
-            }
+            if (language != "English") return;
+            foreach (var pair in translations) Localization.instance.AddWord(pair.Key, pair.Value);
         }
     }
 }

@@ -10,20 +10,15 @@ namespace UnityEngine
     [System.AttributeUsage(System.AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : System.Attribute
     {
-        public System.Type m_Type0, m_Type1, m_Type2;
+        public System.Type m_Type0;
         public RequireComponent(System.Type a) { m_Type0 = a; }
-        public RequireComponent(System.Type a, System.Type b) { m_Type0 = a; m_Type1 = b; }
-        public RequireComponent(System.Type a, System.Type b, System.Type c) { m_Type0 = a; m_Type1 = b; m_Type2 = c; }
     }
 
     public sealed class GameObject : Object
     {
         [System.NonSerialized] internal readonly List<Component> m_components = new List<Component>();
         [System.NonSerialized] internal bool m_activeSelf = true;
-        public int layer;
-        public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) { u_name = name; Attach(new Transform()); }
         public GameObject(string name, params System.Type[] components) : this(name)
         {
@@ -34,7 +29,6 @@ namespace UnityEngine
         internal static GameObject Bare(string name) => new GameObject(name, 0);
 
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy
         {
@@ -67,8 +61,7 @@ namespace UnityEngine
             if (type == typeof(Transform)) return transform;
             if (type == typeof(RectTransform)) return transform as RectTransform ?? ToRect();
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (need != null && GetComponent(need) is null) AddComponent(need);
+                if (r.m_Type0 != null && GetComponent(r.m_Type0) is null) AddComponent(r.m_Type0);
             var c = (Component)System.Activator.CreateInstance(type, true);
             Attach(c);
             if (c is MonoBehaviour mb && activeInHierarchy) HostLoop.WakeOne(mb);
@@ -100,18 +93,8 @@ namespace UnityEngine
                 if (type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>() => Collect<T>(false, true).ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => First(Collect<T>(true, includeInactive));
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Collect<T>(true, includeInactive).ToArray();
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (var t = transform; t is not null; t = t.m_parent)
-                if (includeInactive || t.u_go.activeInHierarchy)
-                    foreach (var c in t.u_go.m_components)
-                        if (c is T found) return found;
-            return default;
-        }
 
         private static T First<T>(List<T> list) => list.Count > 0 ? list[0] : default;
         private List<T> Collect<T>(bool deep, bool includeInactive)
@@ -139,12 +122,8 @@ namespace UnityEngine
         internal override void HostSetName(string value) { if (u_go is not null) u_go.u_name = value; }
 
         public T GetComponent<T>() => u_go.GetComponent<T>();
-        public Component GetComponent(System.Type type) => u_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => u_go.TryGetComponent(out component);
-        public T[] GetComponents<T>() => u_go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => u_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => u_go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => u_go.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component

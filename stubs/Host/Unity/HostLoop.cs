@@ -16,10 +16,8 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float fixedTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static int frameCount { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
-        public static float unscaledTime => time;
     }
 
     public static class HostLoop

@@ -57,8 +57,6 @@ namespace UnityEngine
         {
             var go = GameObject.Bare(src.u_name);
             go.m_activeSelf = src.m_activeSelf;
-            go.layer = src.layer;
-            go.tag = src.tag;
             map[src] = go;
             foreach (var c in src.m_components)
             {

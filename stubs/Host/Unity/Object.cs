@@ -1,13 +1,13 @@
 /*
  * Stand-in for Unity's UnityEngine.Object: instance ids, fake null after destruction (== / != /
  * implicit bool), Destroy / DestroyImmediate / Instantiate / Find*, plus ScriptableObject,
- * Resources, Debug and FindObjectsSortMode. Every object is kept in a registry until destroyed.
+ * Resources and FindObjectsSortMode. Every object is kept in a registry until destroyed.
  */
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -40,20 +40,15 @@ namespace UnityEngine
         public override string ToString() => u_destroyed ? "null" : $"{name} ({GetType().FullName})";
 
         public static void Destroy(Object obj) => HostLoop.QueueDestroy(obj, 0f);
-        public static void Destroy(Object obj, float t) => HostLoop.QueueDestroy(obj, t);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) => HostLoop.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object =>
-            ObjectCopy.Instantiate(original, null, false, null, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object =>
             ObjectCopy.Instantiate(original, parent, false, null, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             ObjectCopy.Instantiate(original, parent, worldPositionStays, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             ObjectCopy.Instantiate(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            ObjectCopy.Instantiate(original, parent, false, position, rotation);
 
         // Scene objects only: components and GameObjects must be active in the hierarchy.
         public static T FindFirstObjectByType<T>() where T : Object
@@ -99,13 +94,5 @@ namespace UnityEngine
                 if (o is T t && !o.u_destroyed) list.Add(t);
             return list.ToArray();
         }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => System.Console.Out.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.Out.WriteLine(message);
-        public static void LogError(object message) => System.Console.Out.WriteLine(message);
-        public static void LogException(System.Exception e) => System.Console.Out.WriteLine(e);
     }
 }

@@ -6,7 +6,7 @@
 namespace UnityEngine
 {
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
@@ -16,11 +16,6 @@ namespace UnityEngine
         private bool m_emission = true, m_overLifetime, m_bySpeed, m_trails, m_sheet;
         private MinMaxGradient m_lifetimeColor = new MinMaxGradient(new Gradient()), m_speedColor = new MinMaxGradient(new Gradient());
         private MinMaxGradient m_trailLifetime = new MinMaxGradient(Color.white), m_trailOverTrail = new MinMaxGradient(Color.white);
-        [System.NonSerialized] private bool m_playing;
-
-        public bool isPlaying => m_playing;
-        public void Play() => m_playing = true;
-        public void Stop() => m_playing = false;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -48,7 +43,7 @@ namespace UnityEngine
         {
             private readonly ParticleSystem p;
             internal ColorOverLifetimeModule(ParticleSystem ps) { p = ps; }
-            public bool enabled { get => p.m_overLifetime; set => p.m_overLifetime = value; }
+            public bool enabled => p.m_overLifetime;
             public MinMaxGradient color { get => p.m_lifetimeColor; set => p.m_lifetimeColor = value; }
         }
 
@@ -56,7 +51,7 @@ namespace UnityEngine
         {
             private readonly ParticleSystem p;
             internal ColorBySpeedModule(ParticleSystem ps) { p = ps; }
-            public bool enabled { get => p.m_bySpeed; set => p.m_bySpeed = value; }
+            public bool enabled => p.m_bySpeed;
             public MinMaxGradient color { get => p.m_speedColor; set => p.m_speedColor = value; }
         }
 
@@ -64,7 +59,7 @@ namespace UnityEngine
         {
             private readonly ParticleSystem p;
             internal TrailModule(ParticleSystem ps) { p = ps; }
-            public bool enabled { get => p.m_trails; set => p.m_trails = value; }
+            public bool enabled => p.m_trails;
             public MinMaxGradient colorOverLifetime { get => p.m_trailLifetime; set => p.m_trailLifetime = value; }
             public MinMaxGradient colorOverTrail { get => p.m_trailOverTrail; set => p.m_trailOverTrail = value; }
         }
@@ -88,15 +83,12 @@ namespace UnityEngine
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; m_gradientMax = gradient; }
             public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; m_gradientMin = min; m_gradientMax = max; }
 
-            public Color color { get => m_colorMax; set => m_colorMax = value; }
-            public Color colorMin { get => m_colorMin; set => m_colorMin = value; }
-            public Color colorMax { get => m_colorMax; set => m_colorMax = value; }
-            public Gradient gradient { get => m_gradientMax; set => m_gradientMax = value; }
-            public Gradient gradientMin { get => m_gradientMin; set => m_gradientMin = value; }
-            public Gradient gradientMax { get => m_gradientMax; set => m_gradientMax = value; }
-
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+            public Color color => m_colorMax;
+            public Color colorMin => m_colorMin;
+            public Color colorMax => m_colorMax;
+            public Gradient gradient => m_gradientMax;
+            public Gradient gradientMin => m_gradientMin;
+            public Gradient gradientMax => m_gradientMax;
         }
     }
 }

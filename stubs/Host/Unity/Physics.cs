@@ -1,6 +1,6 @@
 /*
  * Stand-in for Unity's physics components: colliders whose world bounds and ClosestPoint are
- * computed from their transform (box, sphere, capsule exactly; a mesh collider by its mesh's box),
+ * computed from their transform (box, sphere, capsule exactly; a mesh collider as a point),
  * and Rigidbody, whose pose is its transform's and which HostLoop moves each fixed step.
  */
 namespace UnityEngine
@@ -8,8 +8,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => u_go.GetComponentInParent<Rigidbody>(true);
+        public bool isTrigger { get; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         // A point inside gives itself back, as in Unity.
         public virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
@@ -33,7 +32,7 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public float radius { get; set; } = 0.5f;
         private float WorldRadius
         {
@@ -54,7 +53,7 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;   // 0 = X, 1 = Y, 2 = Z
+        public int direction { get; } = 1;   // 0 = X, 1 = Y, 2 = Z
 
         private void Segment(out Vector3 a, out Vector3 b, out float r)
         {
@@ -96,25 +95,17 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public bool convex { get; set; }
-        public Mesh sharedMesh { get; set; }
-        public override Bounds bounds => sharedMesh != null ? transform.ToWorld(sharedMesh.bounds) : base.bounds;
-        // The convex hull is taken as the mesh's local box.
-        public override Vector3 ClosestPoint(Vector3 position) =>
-            sharedMesh != null ? BoxClosest(position, sharedMesh.bounds.center, sharedMesh.bounds.size) : base.ClosestPoint(position);
+        public bool convex { get; }
     }
 
     public class Rigidbody : Component
     {
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Quaternion rotation => transform.rotation;
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public Vector3 centerOfMass { get; set; }
+        public Vector3 centerOfMass { get; }
         public Vector3 worldCenterOfMass => position + rotation * centerOfMass;
     }
 }

@@ -8,22 +8,22 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum CullMode { Off, Front, Back }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum ShadowCastingMode { Off, On }
+    public enum CullMode { Off }
+    public enum BlendMode { One = 1 }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum FilterMode { Bilinear = 1 }
     [System.Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum MaterialGlobalIlluminationFlags { RealtimeEmissive = 1, EmissiveIsBlack = 4 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
 
     public sealed class Shader : Object
     {
@@ -32,7 +32,7 @@ namespace UnityEngine
         private readonly Dictionary<string, bool> m_properties = new Dictionary<string, bool>();
         private Shader(string name) { u_name = name; }
 
-        public int renderQueue { get; internal set; } = 2000;
+        public int renderQueue { get; } = 2000;
         public static Shader Find(string name) => name != null && s_shaders.TryGetValue(name, out var s) ? s : null;
 
         // Host only: declares a shader and its properties. "_Name:2D" marks a texture property, and a
@@ -82,31 +82,25 @@ namespace UnityEngine
             m_keywords = new List<string>(source.m_keywords);
         }
 
-        public Shader shader { get => m_shader; set => m_shader = value; }
+        public Shader shader => m_shader;
         public int renderQueue { get => m_queue >= 0 ? m_queue : m_shader != null ? m_shader.renderQueue : 2000; set => m_queue = value; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new List<string>(value ?? new string[0]); }
+        public string[] shaderKeywords => m_keywords.ToArray();
         public void EnableKeyword(string keyword) { if (!m_keywords.Contains(keyword)) m_keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
 
         public bool HasProperty(string name) => m_shader != null && m_shader.Has(name);
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Color GetColor(string name) => m_colors.TryGetValue(name, out var v) ? v : default;
         public void SetColor(string name, Color value) => m_colors[name] = value;
         public float GetFloat(string name) => m_floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetFloat(string name, float value) => m_floats[name] = value;
-        public Vector4 GetVector(string name) => m_vectors.TryGetValue(name, out var v) ? v : default;
-        public void SetVector(string name, Vector4 value) => m_vectors[name] = value;
         public Texture GetTexture(string name) => m_textures.TryGetValue(name, out var v) ? v : null;
         public void SetTexture(string name, Texture value) => m_textures[name] = value;
         public string[] GetTexturePropertyNames() => m_shader != null ? m_shader.TextureProperties() : new string[0];
 
         // Tiling and offset live in the "<name>_ST" vector (scale xy, offset zw), as in Unity.
         private Vector4 ST(string name) => m_vectors.TryGetValue(name + "_ST", out var v) ? v : new Vector4(1f, 1f, 0f, 0f);
-        public Vector2 GetTextureScale(string name) { var v = ST(name); return new Vector2(v.x, v.y); }
-        public Vector2 GetTextureOffset(string name) { var v = ST(name); return new Vector2(v.z, v.w); }
         public void SetTextureScale(string name, Vector2 s) { var v = ST(name); m_vectors[name + "_ST"] = new Vector4(s.x, s.y, v.z, v.w); }
         public void SetTextureOffset(string name, Vector2 o) { var v = ST(name); m_vectors[name + "_ST"] = new Vector4(v.x, v.y, o.x, o.y); }
     }
@@ -114,16 +108,10 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
-        public bool isEmpty => m_values.Count == 0;
         public void Clear() => m_values.Clear();
         public void SetColor(string name, Color value) => m_values[name] = value;
-        public void SetFloat(string name, float value) => m_values[name] = value;
         public void SetVector(string name, Vector4 value) => m_values[name] = value;
         public void SetTexture(string name, Texture value) => m_values[name] = value;
-        public Color GetColor(string name) => m_values.TryGetValue(name, out var v) && v is Color c ? c : default;
-        public float GetFloat(string name) => m_values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public Vector4 GetVector(string name) => m_values.TryGetValue(name, out var v) && v is Vector4 x ? x : default;
-        public Texture GetTexture(string name) => m_values.TryGetValue(name, out var v) ? v as Texture : null;
     }
 
     public class Texture : Object
@@ -138,14 +126,12 @@ namespace UnityEngine
     {
         private Color[] m_pixels;
         private static Texture2D s_white;
-        public TextureFormat format { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             base.width = width;
             base.height = height;
-            format = textureFormat;
             m_pixels = new Color[width * height];
         }
 
@@ -166,53 +152,35 @@ namespace UnityEngine
         {
             if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = color;
         }
-        public Color GetPixel(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Clamp) { x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); }
-            else { x = ((x % width) + width) % width; y = ((y % height) + height) % height; }
-            return m_pixels[y * width + x];
-        }
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != m_pixels.Length) throw new System.ArgumentException("SetPixels: wrong number of pixels");
             colors.CopyTo(m_pixels, 0);
         }
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }   // in pixels, as in Unity
-        public float pixelsPerUnit { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite();
     }
 
     public sealed class Mesh : Object
     {
-        private Vector3[] m_vertices = new Vector3[0], m_normals = new Vector3[0];
+        private Vector3[] m_vertices = new Vector3[0];
         private Color[] m_colors = new Color[0];
         private Vector2[] m_uv = new Vector2[0];
         private int[] m_triangles = new int[0];
 
         public Bounds bounds { get; set; }
-        public int vertexCount => m_vertices.Length;
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])value.Clone(); }
         public Color[] colors { get => (Color[])m_colors.Clone(); set => m_colors = (Color[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])value.Clone(); }
         public int[] triangles { get => (int[])m_triangles.Clone(); set => m_triangles = (int[])value.Clone(); }
         public void SetVertices(List<Vector3> v) => m_vertices = v.ToArray();
-        public void SetNormals(List<Vector3> v) => m_normals = v.ToArray();
         public void SetColors(List<Color> c) => m_colors = c.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_uv = uvs.ToArray(); }
         public void SetTriangles(List<int> t, int submesh) => m_triangles = t.ToArray();
-        public void SetTriangles(int[] t, int submesh) => m_triangles = (int[])t.Clone();
 
         public void RecalculateBounds()
         {
@@ -222,42 +190,18 @@ namespace UnityEngine
             bounds = b;
         }
 
-        // Area-weighted face normals summed per vertex.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_vertices.Length];
-            for (int i = 0; i + 2 < m_triangles.Length; i += 3)
-            {
-                int a = m_triangles[i], b = m_triangles[i + 1], c = m_triangles[i + 2];
-                var f = Vector3.Cross(m_vertices[b] - m_vertices[a], m_vertices[c] - m_vertices[a]);
-                n[a] += f; n[b] += f; n[c] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_normals = n;
-        }
+        // Nothing reads normals here.
+        public void RecalculateNormals() { }
     }
 
     public sealed class MeshFilter : Component
     {
-        [System.NonSerialized] private bool m_own;
         public Mesh sharedMesh { get; set; }
-        // As in Unity, reading mesh gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (!m_own && sharedMesh != null) sharedMesh = Instantiate(sharedMesh);
-                m_own = true;
-                return sharedMesh;
-            }
-            set { sharedMesh = value; m_own = true; }
-        }
     }
 
     public class Renderer : Component
     {
         private Material[] m_materials = new Material[0];
-        [System.NonSerialized] private bool m_ownMaterials;
         [System.NonSerialized] private MaterialPropertyBlock m_block;
 
         public bool enabled { get; set; } = true;
@@ -274,16 +218,6 @@ namespace UnityEngine
             }
         }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])(value ?? new Material[0]).Clone(); }
-        // As in Unity, reading material(s) gives this renderer its own copies.
-        public Material material { get { Own(); return sharedMaterial; } set { sharedMaterial = value; m_ownMaterials = true; } }
-        public Material[] materials { get { Own(); return sharedMaterials; } set { sharedMaterials = value; m_ownMaterials = true; } }
-        private void Own()
-        {
-            if (m_ownMaterials) return;
-            m_ownMaterials = true;
-            for (int i = 0; i < m_materials.Length; i++)
-                if (m_materials[i] != null) m_materials[i] = new Material(m_materials[i]) { name = m_materials[i].name + " (Instance)" };
-        }
 
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         internal Bounds MeshBounds(Mesh mesh) => mesh != null ? transform.ToWorld(mesh.bounds) : new Bounds(transform.position, Vector3.zero);
@@ -304,11 +238,6 @@ namespace UnityEngine
     {
         public override Bounds bounds => MeshBounds(GetComponent<MeshFilter>()?.sharedMesh);
     }
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        public override Bounds bounds => MeshBounds(sharedMesh);
-    }
     public class ParticleSystemRenderer : Renderer { }
     public class TrailRenderer : Renderer { public Gradient colorGradient { get; set; } = new Gradient(); }
     public class LineRenderer : Renderer { public Gradient colorGradient { get; set; } = new Gradient(); }
@@ -324,7 +253,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
         // The first live, enabled camera on an active object.
         public static Camera main
         {
@@ -339,11 +267,6 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public float volume { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
     }
 
     public class Animator : Behaviour
@@ -351,9 +274,5 @@ namespace UnityEngine
         private readonly Dictionary<string, float> m_params = new Dictionary<string, float>();
         public void SetBool(string name, bool value) => m_params[name] = value ? 1f : 0f;
         public bool GetBool(string name) => m_params.TryGetValue(name, out var v) && v != 0f;
-        public void SetFloat(string name, float value) => m_params[name] = value;
-        public float GetFloat(string name) => m_params.TryGetValue(name, out var v) ? v : 0f;
-        public void SetTrigger(string name) => m_params[name] = 1f;
-        public void ResetTrigger(string name) => m_params[name] = 0f;
     }
 }

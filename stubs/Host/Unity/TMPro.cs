@@ -1,6 +1,6 @@
 /*
  * Stand-in for TextMeshPro (namespace TMPro) as plain data: TMP_Text with its text and styling
- * fields, TextMeshProUGUI, TextMeshPro, TMP_FontAsset and the style enums. Nothing is drawn.
+ * fields, TextMeshProUGUI, TMP_FontAsset and the style enums. Nothing is drawn.
  */
 using UnityEngine;
 using UnityEngine.UI;
@@ -8,10 +8,10 @@ using UnityEngine.UI;
 namespace TMPro
 {
     [System.Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum FontStyles { Bold = 1 }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
+    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextOverflowModes { Ellipsis = 1 }
 
     public class TMP_FontAsset : ScriptableObject { }
 
@@ -29,5 +29,4 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
 }

@@ -1,13 +1,13 @@
 /*
  * Stand-in for Unity's Transform and RectTransform: a parent chain of local position, rotation
- * and scale, with world values, point/direction conversion, SetParent (activating what comes
+ * and scale, with world values, point conversion, SetParent (activating what comes
  * under an active parent), Find("a/b") and the RectTransform layout fields as plain data.
  */
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, System.Collections.IEnumerable
+    public class Transform : Component
     {
         [System.NonSerialized] internal Transform m_parent;
         [System.NonSerialized] internal readonly List<Transform> m_children = new List<Transform>();
@@ -16,9 +16,7 @@ namespace UnityEngine
         internal Vector3 m_ls = Vector3.one;
 
         public Vector3 localPosition { get => m_lp; set => m_lp = value; }
-        public Quaternion localRotation { get => m_lr; set => m_lr = value; }
         public Vector3 localScale { get => m_ls; set => m_ls = value; }
-        public Vector3 localEulerAngles { get => m_lr.eulerAngles; set => m_lr = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -30,12 +28,10 @@ namespace UnityEngine
             get => m_parent is null ? m_lr : m_parent.rotation * m_lr;
             set => m_lr = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent is null ? m_ls : Vector3.Scale(m_parent.lossyScale, m_ls);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -47,8 +43,6 @@ namespace UnityEngine
             var local = m_parent is null ? p : m_parent.InverseTransformPoint(p);
             return Div(Quaternion.Inverse(m_lr) * (local - m_lp), m_ls);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         internal static Vector3 Div(Vector3 a, Vector3 s) =>
             new Vector3(s.x != 0f ? a.x / s.x : 0f, s.y != 0f ? a.y / s.y : 0f, s.z != 0f ? a.z / s.z : 0f);
 
@@ -65,16 +59,10 @@ namespace UnityEngine
             return new Bounds(TransformPoint(local.center), ext * 2f);
         }
 
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-        public void LookAt(Transform target) => LookAt(target.position);
-
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.m_parent is not null) t = t.m_parent; return t; } }
+        public Transform parent => m_parent;
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
-        public System.Collections.IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if ((object)p != null && p.IsChildOf(this)) return;   // Unity refuses cycles
@@ -118,7 +106,7 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
+        public enum Axis { Horizontal }
 
         private Vector2 m_anchorMin = new Vector2(0.5f, 0.5f), m_anchorMax = new Vector2(0.5f, 0.5f), m_pivot = new Vector2(0.5f, 0.5f);
         private Vector2 m_anchoredPosition, m_sizeDelta = new Vector2(100f, 100f);
