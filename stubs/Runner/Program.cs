@@ -101,8 +101,7 @@ internal static class Program
     {
         var pair = Pair(kv);
         foreach (var info in Chainloader.PluginInfos.Values)
-            foreach (var def in info.Instance.Config.Keys)
-                if (def.Key == pair.Key) info.Instance.Config[def].SetSerializedValue(pair.Value);
+            info.Instance.Config.Find(pair.Key)?.SetSerializedValue(pair.Value);
     }
 
     /// <summary>The guild add-on is found by name, so the runner works without it.</summary>

@@ -171,9 +171,6 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-
         /// <summary>Host helper: the first bound entry with this key in any section (case ignored), or null.</summary>
         public ConfigEntryBase Find(string key) => _entries.Values.FirstOrDefault(e => string.Equals(e.Definition.Key, key, StringComparison.OrdinalIgnoreCase));
 
