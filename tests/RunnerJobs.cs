@@ -189,11 +189,15 @@ namespace ManaShield.Tests
         [Fact]
         public void Melee_FromOutsideStoppedForMana()
         {
-            string output = Run(Staff + ";press SecondaryAttack;wait 1;melee 300 0 0 -5;screen;melee 300 0 0 1;screen;set BlockMelee=false;melee 300 0 0 -6;screen");
+            string output = Run(Staff + ";press SecondaryAttack;wait 1;melee 300 0 0 -5;screen;melee 300 0 0 1;screen;" +
+                "spawn Piece 0 0 1 0 0 0;melee 200 0 0 9 Piece;look;screen;set BlockMelee=false;melee 300 0 0 -6;screen;melee 200 0 0 9 Piece;look");
             Assert.Equal("7", After(output, "melee 300 0 0 -5", @"mana bar: (\d+)"));
             Assert.Equal("1000", After(output, "melee 300 0 0 -5", @"health (\d+)"));
             Assert.Equal("700", After(output, "melee 300 0 0 1", @"health (\d+)"));
+            Assert.Equal("400", After(output, "melee 200 0 0 9 Piece", @"Piece\(Clone\).*health (\d+)"));
+            Assert.Equal("5", After(output, "melee 200 0 0 9 Piece", @"mana bar: (\d+)"));
             Assert.Equal("400", After(output, "melee 300 0 0 -6", @"health (\d+)"));
+            Assert.Equal("200", After(output, "melee 300 0 0 -6", @"Piece\(Clone\).*health (\d+)"));
         }
 
         [Fact]
@@ -259,9 +263,12 @@ namespace ManaShield.Tests
         [Fact]
         public void Guilds_OpenShieldTakesTheGuildAndItsBrightenedColour()
         {
-            string output = Run("set DebugLogging=true;guild 7 #804000;" + Staff + ";press SecondaryAttack;wait 1;press Block;click 2", "--guilds");
+            string output = Run("set DebugLogging=true;guild 7 #804000;" + Staff + ";press SecondaryAttack;wait 1;press Block;click 2;wait 0.5;" +
+                "spawn Player 1 0 -8 0 0 3;guild 7 #804000 spawned;spawn Player -1 0 -8 0 0 3;guild 9 #0000ff spawned;wait 5;look", "--guilds");
             Assert.Contains("Shields opened: scope Guild, guild 7, colour RGBA(1.000, 0.500, 0.000, 1.000)", output);
             Assert.Contains("Walk-through: ON for you and your guild", output);
+            Assert.True(Number(output, "look", @"Player\(Clone\) at \(1, 0, ([\d.]+)\)") > 3f, "the guild-mate was held");
+            Assert.True(Number(output, "look", @"Player\(Clone\) at \((-[\d.]+),") <= -2.5f, "the other guild's player walked through");
         }
     }
 }

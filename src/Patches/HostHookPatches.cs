@@ -1,8 +1,9 @@
 /*
  * Joins the add-on's public entry points to the host calls that start them: the attack trigger
  * spawns a pending bubble cast, each character's physics step and each new log, cart and boat go
- * to BodyBlocker, melee damage is checked against shields, the HUD update drives the mana bar,
- * the game's start registers the RPCs, and the pick menu keeps player input off while open.
+ * to BodyBlocker, melee damage to characters and pieces is checked against shields, the HUD update
+ * drives the mana bar, the game's start registers the RPCs, and the pick menu keeps player input
+ * off while open.
  */
 using HarmonyLib;
 using ManaShield.Shield;
@@ -32,13 +33,13 @@ namespace ManaShield.Patches
 	/// After a character's physics step, BodyBlocker keeps it out of shields, only while any
 	/// shield blocks bodies.
 	/// </summary>
-	[HarmonyPatch(typeof(Character), "FixedUpdate")]
+	[HarmonyPatch(typeof(Character), nameof(Character.CustomFixedUpdate))]
 	internal static class CharacterStepPatch
 	{
 		static void Postfix(Character __instance)
 		{
 			if (BodyBlocker.Any)
-				Log.Guard("BodyBlocker.StepCharacter", () => BodyBlocker.StepCharacter(__instance));
+				Log.Guard("Character.CustomFixedUpdate postfix", () => BodyBlocker.StepCharacter(__instance));
 		}
 	}
 
@@ -72,6 +73,24 @@ namespace ManaShield.Patches
 		{
 			bool blocked = false;
 			Log.Guard("Character.Damage prefix", () => blocked = BodyBlocker.BlocksMelee(hit, __instance.GetCenterPoint()));
+			return !blocked;
+		}
+	}
+
+	/// <summary>
+	/// The same for a building piece, aimed at the centre of its collider (else its position).
+	/// </summary>
+	[HarmonyPatch(typeof(WearNTear), nameof(WearNTear.Damage))]
+	internal static class WearNTearDamagePatch
+	{
+		static bool Prefix(WearNTear __instance, HitData hit)
+		{
+			bool blocked = false;
+			Log.Guard("WearNTear.Damage prefix", () =>
+			{
+				var col = __instance.GetComponentInChildren<Collider>();
+				blocked = BodyBlocker.BlocksMelee(hit, col != null ? col.bounds.center : __instance.transform.position);
+			});
 			return !blocked;
 		}
 	}

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the optional guild add-on: a BepInEx plug-in and its API, as GuildBridge reads them
  * by reflection (IsLoaded, GetPlayerGuild(player).General.id / .color). It keeps which guild
- * (id, colour) each player is in; the runner's `guild ID COLOR` calls HostJoin.
+ * (id, colour) each player is in; the runner's `guild ID COLOR [spawned]` calls HostJoin.
  */
 using System.Collections.Generic;
 using BepInEx;

@@ -58,6 +58,12 @@ internal static class Program
         return 0;
     }
 
+    private static readonly Dictionary<string, GameObject> LastSpawned = new Dictionary<string, GameObject>();
+
+    /// <summary>The last spawned object of that kind, still there.</summary>
+    private static GameObject Spawned(string kind) =>
+        LastSpawned.TryGetValue(kind, out var go) && go ? go : throw new System.InvalidOperationException("no " + kind + " spawned");
+
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     private static Vector3 V(string[] a, int i) => new Vector3(F(a[i]), F(a[i + 1]), F(a[i + 2]));
@@ -76,15 +82,15 @@ internal static class Program
             case "hover": HostWorld.Hover(int.Parse(a[1])); break;
             case "click": HostWorld.Click(int.Parse(a[1])); break;
             case "shoot": HostWorld.Shoot(F(a[1]), V(a, 2), V(a, 5)); break;
-            case "melee": HostWorld.Melee(F(a[1]), V(a, 2)); break;
+            case "melee": HostWorld.Melee(F(a[1]), V(a, 2), a.Length > 5 ? Spawned(a[5]) : null); break;
             case "walk": HostWorld.Walk(V(a, 1), F(a[4])); break;
-            case "spawn": HostWorld.Spawn(a[1], V(a, 2), V(a, 5)); break;
+            case "spawn": LastSpawned[a[1]] = HostWorld.Spawn(a[1], V(a, 2), V(a, 5)); break;
             case "recipe": System.Console.Out.Write(HostWorld.Recipe(a[1])); break;
             case "set": Set(a[1]); break;
             case "sync": SynchronizationManager.Instance.ApplyServerValues(a.Skip(1).Select(Pair)); break;
             case "logout": HostWorld.Logout(); break;
             case "login": HostWorld.Login(); break;
-            case "guild": Guild(int.Parse(a[1]), a.Length > 2 ? a[2] : null); break;
+            case "guild": Guild(int.Parse(a[1]), a.Length > 2 ? a[2] : null, a.Length > 3 && a[3] == "spawned"); break;
             default: System.Console.Out.WriteLine("runner: unknown command " + a[0]); return;
         }
         HostWorld.Frame();
@@ -104,12 +110,14 @@ internal static class Program
             info.Instance.Config.Find(pair.Key)?.SetSerializedValue(pair.Value);
     }
 
-    /// <summary>The guild add-on is found by name, so the runner works without it.</summary>
-    private static void Guild(int id, string color)
+    /// <summary>The local player, or the last spawned Player, joins a guild. The guild add-on is
+    /// found by name, so the runner works without it.</summary>
+    private static void Guild(int id, string color, bool spawned)
     {
         var api = System.Type.GetType("Guilds.API, Guilds");
         if (api == null) { System.Console.Out.WriteLine("runner: the guild add-on is not loaded (--guilds)"); return; }
-        api.GetMethod("HostJoin").Invoke(null, new object[] { Player.m_localPlayer, id, color });
+        var player = spawned ? Spawned("Player").GetComponent<Player>() : Player.m_localPlayer;
+        api.GetMethod("HostJoin").Invoke(null, new object[] { player, id, color });
     }
 
     private static void Quit()

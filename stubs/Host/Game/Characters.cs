@@ -45,11 +45,12 @@ public class Character : MonoBehaviour
         SetMoveDir(speed > 0f ? flat / speed : Vector3.zero);
     }
 
-    /// <summary>Each physics step the body's horizontal velocity follows the move direction (the
-    /// host's walk first, else the player's controls); its vertical velocity is left to gravity, but
-    /// walking never lifts a character: one pushed up less than a step (0.5 m) is put back down.</summary>
+    /// <summary>Each physics step (the game's updater runs it for every character) the body's
+    /// horizontal velocity follows the move direction (the host's walk first, else the player's
+    /// controls); its vertical velocity is left to gravity, but walking never lifts a character:
+    /// one pushed up less than a step (0.5 m) is put back down.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void FixedUpdate()
+    public virtual void CustomFixedUpdate(float fixedDeltaTime)
     {
         if (m_body == null || m_nview == null || !m_nview.IsValid()) return;
         Vector3 dir = IsDead() ? Vector3.zero : m_moveDir != Vector3.zero ? m_moveDir : m_controlDir;
@@ -76,13 +77,13 @@ public class Character : MonoBehaviour
         if (!(this is Player)) ZNetScene.instance?.Destroy(gameObject);
     }
 
-    /// <summary>Host: a melee hit of this character on the target, as a landed weapon swing gives it.</summary>
-    public void Melee(Character target, float damage)
+    /// <summary>Host: a melee hit of this character, as a landed weapon swing gives it.</summary>
+    public HitData MeleeHit(float damage)
     {
         var hit = new HitData { m_hitType = this is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
         hit.m_damage.m_slash = damage;
         hit.SetAttacker(this);
-        target.Damage(hit);
+        return hit;
     }
 
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;

@@ -19,6 +19,7 @@ public static class HostWorld
     private const long PlayerId = 1L;
     private static string s_dataDir;
     private static GameObject s_hovered;
+    private static int s_spawnedPlayers;
 
     private static string ProfilePath => Path.Combine(s_dataDir ?? ".", "profile.txt");
 
@@ -237,18 +238,17 @@ public static class HostWorld
     public static Projectile Shoot(float damage, Vector3 from, Vector3 velocity) =>
         Projectile.Shoot(from, velocity, damage);
 
-    // A creature at `from` lands a melee hit on the local player and is removed; returns the
-    // health the player lost.
-    public static float Melee(float damage, Vector3 from)
+    // A creature at `from` lands a melee hit on the piece, else on the local player, and is removed.
+    public static void Melee(float damage, Vector3 from, GameObject piece = null)
     {
         var player = Player.m_localPlayer;
-        if (player == null) return 0f;
+        if (piece == null && player == null) return;
         var attacker = VanillaPrefabs.Spawn("Creature", from, Vector3.zero);
-        float before = player.GetHealth();
-        attacker.GetComponent<Character>().Melee(player, damage);
+        var hit = attacker.GetComponent<Character>().MeleeHit(damage);
+        if (piece != null) piece.GetComponent<WearNTear>().Damage(hit);
+        else player.Damage(hit);
         ZNetScene.instance.Destroy(attacker);
         UnityEngine.Object.DestroyImmediate(attacker);
-        return before - player.GetHealth();
     }
 
     public static void Walk(Vector3 velocity, float seconds)
@@ -260,7 +260,14 @@ public static class HostWorld
         if (player) player.Walk(Vector3.zero);
     }
 
-    public static GameObject Spawn(string kind, Vector3 at, Vector3 velocity) => VanillaPrefabs.Spawn(kind, at, velocity);
+    // A spawned player gets a player id of its own, as each player's profile has.
+    public static GameObject Spawn(string kind, Vector3 at, Vector3 velocity)
+    {
+        var go = VanillaPrefabs.Spawn(kind, at, velocity);
+        var player = go != null ? go.GetComponent<Player>() : null;
+        if (player != null) player.SetPlayerID(PlayerId + ++s_spawnedPlayers);
+        return go;
+    }
 
     public static string Recipe(string item)
     {
@@ -341,7 +348,7 @@ public static class HostWorld
     }
 
     // Where things are: the local player and every networked object (shields with their radius and
-    // fuel, characters with their health).
+    // fuel, characters and pieces with their health).
     public static string Look()
     {
         var sb = new StringBuilder();
@@ -359,6 +366,8 @@ public static class HostWorld
             if (mesh != null) sb.Append(", size ").Append(F(Mathf.Max(mesh.bounds.size.x, Mathf.Max(mesh.bounds.size.y, mesh.bounds.size.z))));
             var c = view.GetComponent<Character>();
             if (c != null) sb.Append(", health ").Append(F(c.GetHealth()));
+            var piece = view.GetComponent<WearNTear>();
+            if (piece != null) sb.Append(", health ").Append(F(view.GetZDO().GetFloat("health", piece.m_health)));
             if (view.transform.localScale != Vector3.one) sb.Append(", scale ").Append(P(view.transform.localScale));
             sb.Append('\n');
         }

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's smaller parts: TreeLog, Vagon (cart), Ship, Sadle, ImpactEffect,
- * WearNTear, Switch, ZSFX, Game (makes the routed RPCs on Start), Version and Utils.
+ * WearNTear, Switch, ZSFX, Game (makes the routed RPCs on Start; each physics step it runs every
+ * character's CustomFixedUpdate, as the game's updater does), Version and Utils.
  */
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -43,8 +44,22 @@ public class ImpactEffect : MonoBehaviour
     public float m_maxVelocity;
 }
 
+/// <summary>A building piece: its health is kept on its ZDO, as a character's is.</summary>
 public class WearNTear : MonoBehaviour
 {
+    public float m_health = 100f;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    /// <summary>Takes the hit's total damage off the health.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (hit == null || m_nview == null || !m_nview.IsValid()) return;
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set("health", Mathf.Max(0f, zdo.GetFloat("health", m_health) - hit.GetTotalDamage()));
+    }
 }
 
 public class Switch : MonoBehaviour
@@ -61,6 +76,11 @@ public class Game : MonoBehaviour
     private void Start()
     {
         if (ZRoutedRpc.instance == null) new ZRoutedRpc();
+    }
+
+    private void FixedUpdate()
+    {
+        foreach (Character c in Character.GetAllCharacters().ToArray()) c.CustomFixedUpdate(Time.fixedDeltaTime);
     }
 }
 

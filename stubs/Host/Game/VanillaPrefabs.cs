@@ -2,8 +2,8 @@
  * Stand-in for the game's built-in prefabs: builds in code, with blank art, every prefab src/ names
  * (StaffShield, StaffFireball, StaffIceShards, Bronze, ShieldCore, HelmetMage, piece_shieldgenerator,
  * the crafting stations, the effects) and those the runner spawns (Player, Creature, TreeLog, Cart,
- * Boat and a plain test shot), under HostLoop.PrefabRoot, each registered into ZNetScene and the
- * items into ObjectDB. Needs ZNetScene.instance and ObjectDB.instance.
+ * Boat, a building Piece and a plain test shot), under HostLoop.PrefabRoot, each registered into
+ * ZNetScene and the items into ObjectDB. Needs ZNetScene.instance and ObjectDB.instance.
  */
 using UnityEngine;
 
@@ -76,6 +76,12 @@ public static class VanillaPrefabs
         log.AddComponent<TreeLog>();
         Body("Cart", true, new Vector3(1.4f, 1f, 2.4f)).AddComponent<Vagon>();
         Body("Boat", false, new Vector3(2f, 1f, 6f)).AddComponent<Ship>();
+        GameObject piece = Prefab("Piece");
+        piece.AddComponent<ZNetView>();
+        var wall = piece.AddComponent<BoxCollider>();
+        wall.size = new Vector3(2f, 2f, 0.2f);
+        wall.center = new Vector3(0f, 1f, 0f);
+        piece.AddComponent<WearNTear>().m_health = 400f;
     }
 
     /// <summary>Host: an instance of a prefab at a point, facing its travel; a character walks at the
