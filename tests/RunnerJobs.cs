@@ -136,6 +136,9 @@ namespace ManaShield.Tests
             Assert.Equal("Your shield fades.", After(output, "look", @"\[Center\] (.*)"));
             Assert.Contains("Your shield collapses.", After(output, "shoot 1200 0 1 -15 0 0 30", @"(.*collapses.*)"));
 
+            output = Run(Staff + ";press SecondaryAttack;wait 1;press Attack;wait 1.5;shoot 1200 0 1 -15 0 0 30;wait 1");
+            Assert.Single(Regex.Matches(output, "Your shield collapses."));
+
             output = Run("set ShieldMode=Mobile;give ManaShield 3;equip ManaShield;wait 1;press SecondaryAttack;wait 1;walk 0 0 2 2;look");
             Assert.Matches(@"player: at \(0, 0, 4\).*\nobject: DS_ManaShieldBubble\(Clone\) at \(0, 0, 4\), facing \(0, 0, 1\), radius 7.5", output);
         }

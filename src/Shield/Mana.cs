@@ -188,7 +188,8 @@ namespace ManaShield.Shield
         }
 
         /// <summary>
-        /// A pool at or below 0 collapses the bubble at once and shows a centre message. A missing
+        /// A pool at or below 0 collapses the bubble at once and shows a centre message, which
+        /// CheckDisk shows instead while a disk is open too. A missing
         /// ZDO is only dropped after MissingShieldGrace seconds of consecutive absence. For
         /// example, at 0.5 s frames it takes six missing frames in a row.
         /// </summary>
@@ -197,7 +198,7 @@ namespace ManaShield.Shield
             if (!HasShield) return;
             if (Pool.Current <= 0f)
             {
-                _player.Message(MessageHud.MessageType.Center, "$msg_ds_ms_collapsed");
+                if (!HasDisk) _player.Message(MessageHud.MessageType.Center, "$msg_ds_ms_collapsed");
                 ClearShield();
                 return;
             }

@@ -38,9 +38,10 @@ namespace ManaShield.Shield
 
         private static void SetOpen(Player player, bool open)
         {
-            // A null player also returns before _open changes, so the change is tried again on the
-            // next call.
-            if (open == _open || player == null)
+            // A player whose network view is missing, not valid or not owned also returns before
+            // _open changes, so the change is tried again on the next call.
+            ZNetView view = player != null ? player.GetComponent<ZNetView>() : null;
+            if (open == _open || view == null || !view.IsValid() || !view.IsOwner())
             {
                 return;
             }
@@ -74,7 +75,6 @@ namespace ManaShield.Shield
                     Log.Once("Guilds lookup for the open shield", e);
                 }
             }
-            // LastScope is updated even when Write then skips a player it does not own.
             LastScope = scope;
             Write(player, scope, guild, color);
             Log.Debug($"Shields {(_open ? "opened" : "closed")}: scope {scope}, guild {guild}, colour {color}");
