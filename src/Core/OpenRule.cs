@@ -10,9 +10,7 @@ namespace ManaShield.Core
     {
         Everyone = 0,
         CasterOnly = 1,
-        Guild = 2,
-        /// <summary>Every player: the scope without the guild add-on.</summary>
-        All = Everyone
+        Guild = 2
     }
 
     public static class OpenRule

@@ -648,8 +648,8 @@ namespace ManaShield.Shield
         internal static bool IsMobile(ZDO zdo)
         {
             var mode = (BubbleMode)(zdo != null ? zdo.GetInt("ValvoVex.ManaShield.mode", 0) : 0);
-            // A per-bubble mode wins; Default defers to the configured ShieldMode.
-            return mode == BubbleMode.Mobile || (mode == BubbleMode.Default && PluginConfig.ShieldMode.Value == ShieldMode.Mobile);
+            // A per-bubble mode wins; Config defers to the configured ShieldMode.
+            return mode == BubbleMode.Mobile || (mode == BubbleMode.Config && PluginConfig.ShieldMode.Value == ShieldMode.Mobile);
         }
 
         internal static float DamagePerManaOf(ZDO zdo)

@@ -242,14 +242,14 @@ namespace ManaShield.UI
         }
 
         /// <summary>
-        /// Who may walk through comes from OpenState.ScopeFor. Any scope other than All or Guild
+        /// Who may walk through comes from OpenState.ScopeFor. Any scope other than Everyone or Guild
         /// reads as self.
         /// </summary>
         private static string WalkName(bool on, Player player)
         {
             var key = OpenState.ScopeFor(player) switch
             {
-                OpenScope.All => "$ds_ms_menu_who_all",
+                OpenScope.Everyone => "$ds_ms_menu_who_all",
                 OpenScope.Guild => "$ds_ms_menu_who_guild",
                 _ => "$ds_ms_menu_who_self",
             };
