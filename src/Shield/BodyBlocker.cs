@@ -175,7 +175,7 @@ namespace ManaShield.Shield
                     Normal = d.transform.forward, Radius = d.BlockRadius, Disk = d, Zdo = zdo, Open = open });
             }
             // Now and then forget links whose body has not met their shield for a while.
-            if (_step % 50 == 0) Prune();
+            if (_step % PruneEvery == 0) Prune();
             return Shields.Count > 0;
         }
 
@@ -184,7 +184,7 @@ namespace ManaShield.Shield
             Stale.Clear();
             // A contact not seen in the last 10 steps goes: at step 100 a pair last seen at 89 is
             // removed, and one seen at 90 stays.
-            foreach (var kv in Pairs) if (kv.Value.Seen < _step - 10) Stale.Add(kv.Key);
+            foreach (var kv in Pairs) if (kv.Value.Seen < _step - ForgetAfter) Stale.Add(kv.Key);
             foreach (var k in Stale) Pairs.Remove(k);
             Bodies.RemoveAll(t => t.Owner == null);
             if (Saddles.Count > 256) Saddles.Clear();
@@ -293,7 +293,7 @@ namespace ManaShield.Shield
                 // Cull radius is the shield radius plus the capsule's reach, 4 m of slack and this
                 // step's travel: radius 10, capsule 0.5 plus 0.5, and speed 6 at dt 0.02 give
                 // 15.12.
-                float r = s.Radius + radius + half + 4f + vel.magnitude * dt;
+                float r = s.Radius + radius + half + Range + vel.magnitude * dt;
                 if ((at - s.Center).sqrMagnitude > r * r) continue;
                 if (Passes(s, cid, rider)) continue;
 
@@ -367,7 +367,7 @@ namespace ManaShield.Shield
             foreach (var s in Shields)
             {
                 var shield = s;
-                float r = shield.Radius + t.Size + 4f + vel.magnitude * dt;
+                float r = shield.Radius + t.Size + Range + vel.magnitude * dt;
                 if ((body.position + push - shield.Center).sqrMagnitude > r * r) continue;
 
                 // Only carts may pass an open shield here; the puller is looked up lazily, at most
@@ -386,7 +386,7 @@ namespace ManaShield.Shield
                     ready = CombinedBounds(t, out owner);
                     if (!ready) return;   // no collider yet; try again next step
                     t.Size = Mathf.Max(t.Size, owner.extents.magnitude + (owner.center - body.position).magnitude);
-                    if ((body.position - shield.Center).sqrMagnitude > Sq(shield.Radius + t.Size + 4f + vel.magnitude * dt)) continue;
+                    if ((body.position - shield.Center).sqrMagnitude > Sq(shield.Radius + t.Size + Range + vel.magnitude * dt)) continue;
                 }
 
                 var pair = GetPair(shield.Id, id, out bool fresh);
@@ -440,7 +440,7 @@ namespace ManaShield.Shield
         private static void LogImpact(Tracked t, Pair pair, ShieldInfo s, BodyStep step)
         {
             var impact = t.Impact;
-            if (impact == null || Time.time - pair.LastImpact < 0.5f) return;
+            if (impact == null || Time.time - pair.LastImpact < LogImpactCooldown) return;
             float scale = BodyMath.ImpactScale(step.InwardSpeed, impact.m_minVelocity, impact.m_maxVelocity);
             float dmg = impact.m_damages.GetTotalDamage() * scale;
             if (dmg <= 0f) return;

@@ -105,7 +105,7 @@ namespace ManaShield.Shield
                 }
 
                 // The game's shield generator effects, recoloured for the disk.
-                GameObject generator = PrefabManager.Instance.GetPrefab("piece_shieldgenerator");
+                GameObject generator = PrefabManager.Instance.GetPrefab(BubblePrefab.BasePrefab);
                 // If the generator prefab or its component is missing, the three effect lists keep
                 // their empty initial values, so the log line below reports zero effects rather
                 // than failing.

@@ -303,7 +303,7 @@ namespace ManaShield.Shield {
       SetColor(_glow, color * boost, null);
       // The fill gets 5% of the rim colour and the noise plate 70%, each scaled by the same flash
       // boost.
-      SetColor(_fill, color * (0.05f * boost), null);
+      SetColor(_fill, color * (DiskPrefab.FillLevel * boost), null);
 
       Texture2D noise = NoiseTexture();
       if (_noise != null && noise != null) {
@@ -311,7 +311,7 @@ namespace ManaShield.Shield {
         // Tiles the noise 6 times around and once across, and scrolls the offset by time on both
         // axes.
         Vector4 noiseTransform = new(NoiseTilesAround, 1f, time * NoiseScrollAround, time * NoiseScrollAcross);
-        SetColor(_noise, color * (0.7f * boost), b => {
+        SetColor(_noise, color * (DiskPrefab.NoiseLevel * boost), b => {
           b.SetTexture("_MainTex", noise);
           b.SetVector("_MainTex_ST", noiseTransform);
         });

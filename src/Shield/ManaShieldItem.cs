@@ -147,7 +147,7 @@ namespace ManaShield.Shield
             // Each null-conditional turns a missing component or data link into a null attack
             // instead of an exception.
             var fireballAttack = fireball != null ? fireball.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack : null;
-            var ice = PrefabManager.Instance.GetPrefab("StaffIceShards");
+            var ice = PrefabManager.Instance.GetPrefab(BallPrefab.ShardItem);
             var iceAttack = ice != null ? ice.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack : null;
             // The ball is built only when the fireball attack exists; iceAttack may be null and is
             // passed on as is.

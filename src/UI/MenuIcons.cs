@@ -91,9 +91,8 @@ internal static class MenuIcons
         var tex = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { name = name, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
         tex.SetPixels(px);
         tex.Apply();
-        // The rectangle is fixed at 128, which matches Size. The pivot is centred at 100 pixels
-        // per unit.
-        var sprite = Sprite.Create(tex, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f), 100f);
+        // The rectangle covers the whole texture. The pivot is centred at 100 pixels per unit.
+        var sprite = Sprite.Create(tex, new Rect(0, 0, Size, Size), new Vector2(0.5f, 0.5f), 100f);
         sprite.name = name;
         return sprite;
     }

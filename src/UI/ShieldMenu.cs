@@ -178,7 +178,7 @@ namespace ManaShield.UI
             {
                 name += " " + Localization.instance.Localize("$ds_ms_menu_nextcast");
             }
-            Picked(name, pick == 0 ? MenuIcons.MaxIcon() : MenuIcons.SizeIcon(pick, 5));
+            Picked(name, pick == 0 ? MenuIcons.MaxIcon() : MenuIcons.SizeIcon(pick, ManaShieldItem.MaxLevel));
             Log.Debug($"Size pick {pick}: next bubble {StaffOptions.BubbleDiameter(_staff):0.#} m, next wall {StaffOptions.DiskDiameter(_staff):0.#} m");
         }
 
@@ -325,7 +325,7 @@ namespace ManaShield.UI
                 {
                     // The option equals the index: 0 is MAX, and n is size n.
                     var option = i == 0 ? 0 : i;
-                    icon = option == 0 ? MenuIcons.MaxIcon() : MenuIcons.SizeIcon(option, 5);
+                    icon = option == 0 ? MenuIcons.MaxIcon() : MenuIcons.SizeIcon(option, ManaShieldItem.MaxLevel);
                     caption = option == 0 ? Localization.instance.Localize("$ds_ms_menu_maxshort") : Meters(option);
                     lit = option == pick;
                     hover = SizeName(option);
