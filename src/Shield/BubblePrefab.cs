@@ -79,14 +79,14 @@ namespace ManaShield.Shield
 
             // Colliders off, children included; renderers, particles and lights outside the dome off.
             foreach (var col in clone.GetComponentsInChildren<Collider>(true)) col.enabled = false;
-            // hidden collects the names of the renderers kept under the dome, for the log line at
+            // kept collects the names of the renderers kept under the dome, for the log line at
             // the end.
-            var hidden = new List<string>();
+            var kept = new List<string>();
             foreach (var r in clone.GetComponentsInChildren<Renderer>(true))
             {
                 // IsChildOf is also true for the dome transform itself, so the dome's own renderer
                 // is kept.
-                if (r.transform.IsChildOf(dome)) { hidden.Add(r.name); continue; }
+                if (r.transform.IsChildOf(dome)) { kept.Add(r.name); continue; }
                 r.enabled = false;
             }
             foreach (var ps in clone.GetComponentsInChildren<ParticleSystem>(true))
@@ -132,7 +132,7 @@ namespace ManaShield.Shield
 
             // ManaShieldBubble is added last, after every part it should not see has been removed.
             clone.AddComponent<ManaShieldBubble>();
-            Log.Info($"{PrefabName}: kept renderers under the dome: " + (hidden.Count > 0 ? string.Join(", ", hidden) : "none"));
+            Log.Info($"{PrefabName}: kept renderers under the dome: " + (kept.Count > 0 ? string.Join(", ", kept) : "none"));
         }
     }
 }

@@ -151,10 +151,10 @@ namespace ManaShield.Shield
             var iceAttack = ice != null ? ice.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack : null;
             // The ball is built only when the fireball attack exists; iceAttack may be null and is
             // passed on as is.
-            var burst = fireballAttack != null ? BallPrefab.Create(fireballAttack, iceAttack) : null;
+            var ball = fireballAttack != null ? BallPrefab.Create(fireballAttack, iceAttack) : null;
             // Fallback: the primary becomes a clone of the shield cast, or a fresh Attack when
             // there is none, with its animation blanked.
-            if (fireballAttack == null || burst == null)
+            if (fireballAttack == null || ball == null)
             {
                 Log.Warning($"'{PrimaryPrefab}' or its projectile not found; the Mana Shield has no primary attack.");
                 shared.m_attack = castFrom != null ? castFrom.Clone() : new Attack();
@@ -169,7 +169,7 @@ namespace ManaShield.Shield
             MakeFree(attack);
             // One projectile in one burst, so each use fires a single ball whatever counts the
             // fireball staff had.
-            attack.m_attackProjectile = burst;
+            attack.m_attackProjectile = ball;
             attack.m_projectiles = 1;
             attack.m_projectileBursts = 1;
             attack.m_spawnOnTrigger = null;
@@ -241,7 +241,7 @@ namespace ManaShield.Shield
             }
             // Any other item is looked up by its prefab name in the configured table, and a name
             // not in the table gives zero.
-            return PluginConfig.ManaTable.TryGetValue(prefab, out float food) ? food : 0f;
+            return PluginConfig.ManaTable.TryGetValue(prefab, out float mana) ? mana : 0f;
         }
 
         /// <summary>Level of a Mana Staff, 1..5; 1 for anything else.</summary>

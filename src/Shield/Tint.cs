@@ -552,8 +552,8 @@ namespace ManaShield.Shield
 			// The renderer's name is joined to the material's, so one orb-named renderer marks all
 			// of its materials as tips.
 			var name = (m.name + " " + rendererName).ToLowerInvariant();
-			foreach (string name2 in TipNames)
-				if (name.Contains(name2)) { why = $"name has '{name2}'"; return true; }
+			foreach (string word in TipNames)
+				if (name.Contains(word)) { why = $"name has '{word}'"; return true; }
 			why = null;
 			return false;
 		}

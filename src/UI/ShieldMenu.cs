@@ -37,9 +37,9 @@ namespace ManaShield.UI
         /// </summary>
         private const int MaxColumns = 8;
         /// <summary>
-        /// Used as the bottom label's font size, not as spacing.
+        /// Font size of the bottom label.
         /// </summary>
-        private const float Padding = 20f;
+        private const float LabelFontSize = 20f;
         /// <summary>
         /// Height of the title row, and also the margin added once to the panel width and twice to
         /// its height.
@@ -526,7 +526,7 @@ namespace ManaShield.UI
             // Hangs from the panel's top centre, 50 down, below the title.
             _grid.anchoredPosition = new Vector2(0f, -50f);
 
-            _label = CreateText("Label", Padding, Color.white);
+            _label = CreateText("Label", LabelFontSize, Color.white);
             var labelRect = _label.rectTransform;
             labelRect.anchorMin = new Vector2(0f, 0f);
             labelRect.anchorMax = new Vector2(1f, 0f);
