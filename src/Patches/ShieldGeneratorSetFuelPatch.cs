@@ -4,7 +4,6 @@
  */
 using HarmonyLib;
 using ManaShield.Shield;
-using UnityEngine;
 
 namespace ManaShield.Patches
 {
@@ -18,7 +17,7 @@ namespace ManaShield.Patches
 	{
 		private static bool Prefix(ShieldGenerator __instance, float fuel)
 		{
-			var bubble = ((Component)__instance).GetComponent<ManaShieldBubble>();
+			var bubble = __instance.GetComponent<ManaShieldBubble>();
 			if (bubble == null) return true;
 			Log.Guard("ShieldGenerator.SetFuel", () => bubble.RouteDrain(fuel));
 			// Returning false skips the original SetFuel.

@@ -66,7 +66,7 @@ namespace ManaShield.Patches
 
 		static void Postfix(Projectile __instance, Vector3 hitPoint)
 		{
-			var ball = ((Component)__instance).GetComponent<ManaBall>();
+			var ball = __instance.GetComponent<ManaBall>();
 			// Spawned makes this run once per ball even if OnHit fires again. It is set before the
 			// owner check, so other players' balls are marked but not reported.
 			if (ball == null || ball.Spawned || !DidHit(__instance)) return;

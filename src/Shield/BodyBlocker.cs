@@ -364,9 +364,8 @@ namespace ManaShield.Shield
 
             bool carting = false;
             Player carter = null;   // the player pulling the cart, looked up once
-            foreach (var s in Shields)
+            foreach (var shield in Shields)
             {
-                var shield = s;
                 float r = shield.Radius + t.Size + Range + vel.magnitude * dt;
                 if ((body.position + push - shield.Center).sqrMagnitude > r * r) continue;
 

@@ -198,8 +198,6 @@ namespace ManaShield.Shield
             attack.m_burstEffect = Tint.RecolorEffects(attack.m_burstEffect, false);
         }
 
-        private static int Count(EffectList list) => list?.m_effectPrefabs?.Length ?? 0;
-
         private static void RenderIcon(CustomItem item)
         {
             try

@@ -500,12 +500,7 @@ namespace ManaShield.Shield
 				var main = ps.main;
 				main.startColor = Recolor(main.startColor);
 				var col = ps.colorOverLifetime;
-				if (col.enabled)
-				{
-					var mggr = col.color;
-					mggr = Recolor(mggr);
-					col.color = mggr;
-				}
+				if (col.enabled) col.color = Recolor(col.color);
 			}
 
 			// By here, materials, lights and particles have already been changed; only the tip

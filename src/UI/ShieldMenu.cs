@@ -324,7 +324,7 @@ namespace ManaShield.UI
                 if (i < levels)
                 {
                     // The option equals the index: 0 is MAX, and n is size n.
-                    var option = i == 0 ? 0 : i;
+                    var option = i;
                     icon = option == 0 ? MenuIcons.MaxIcon() : MenuIcons.SizeIcon(option, ManaShieldItem.MaxLevel);
                     caption = option == 0 ? Localization.instance.Localize("$ds_ms_menu_maxshort") : Meters(option);
                     lit = option == pick;
