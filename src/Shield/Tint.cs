@@ -430,15 +430,15 @@ namespace ManaShield.Shield
 			}
 		}
 
+		private const float TipLightRange = 1.5f;
+		private const float TipLightIntensity = 1.4f;
+		private static readonly string[] TipNames = { "orb", "ball", "gem", "crystal", "sphere" };
+
 		/// <summary>
 		/// Makes the staff's tip materials blue and glowing, recolours its lights and
 		/// particles, and adds a point light at the tip under the "attach" node (or the
 		/// prefab root). If no tip material or light is found, no light is added.
 		/// </summary>
-		private const float TipLightRange = 1.5f;
-		private const float TipLightIntensity = 1.4f;
-		private static readonly string[] TipNames = { "orb", "ball", "gem", "crystal", "sphere" };
-
 		public static void GlowTip(GameObject prefab)
 		{
 			var blue = Blue;
