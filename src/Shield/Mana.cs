@@ -189,9 +189,9 @@ namespace ManaShield.Shield
 
         /// <summary>
         /// A pool at or below 0 collapses the bubble at once and shows a centre message, which
-        /// CheckDisk shows instead while a disk is open too. A missing
-        /// ZDO is only dropped after MissingShieldGrace seconds of consecutive absence. For
-        /// example, at 0.5 s frames it takes six missing frames in a row.
+        /// CheckDisk shows instead while a disk is open too. A missing ZDO is only dropped after
+        /// MissingShieldGrace seconds of consecutive absence. For example, at 0.5 s frames it
+        /// takes six missing frames in a row.
         /// </summary>
         private static void CheckShield(float dt)
         {
